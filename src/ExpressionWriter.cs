@@ -1,0 +1,663 @@
+using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+
+public partial class ExpressionWriter
+{
+	private abstract partial class StackValue
+	{
+		public virtual bool AsBoolean()
+		{
+			return Convert.ToBoolean(GetObject());
+		}
+
+		public virtual int GetStoredInt()
+		{
+			return marker;
+		}
+
+		public virtual ushort AsUInt16()
+		{
+			return Convert.ToUInt16(GetObject());
+		}
+
+		public virtual double AsDouble()
+		{
+			return Convert.ToDouble(GetObject());
+		}
+
+		public virtual long AsInt64()
+		{
+			return Convert.ToInt64(GetObject());
+		}
+
+		public virtual float AsSingle()
+		{
+			return Convert.ToSingle(GetObject());
+		}
+
+		/// <summary>
+		/// The base throws, so callers rely on a subclass overriding this.
+		/// </summary>
+		public virtual ExprNode GetAccessor()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public static StackValue FindTypeIndex(StackValue value, Type targetType)
+		{
+			object obj = value.GetObject();
+			int result = 0;
+			// Null counts as a match: the result is 8 for null or an instance of targetType,
+			// otherwise 0.
+			if (obj == null)
+			{
+				result = 8;
+			}
+			else
+			{
+				Type type = obj.GetType();
+				if (type == targetType || targetType.IsAssignableFrom(type))
+				{
+					result = 8;
+				}
+			}
+			return new IntValue(result);
+		}
+
+		public virtual Type GetValueType()
+		{
+			throw new InvalidOperationException();
+		}
+
+		public virtual bool IsEmpty()
+		{
+			return false;
+		}
+
+		public virtual int AsInt32()
+		{
+			return Convert.ToInt32(GetObject());
+		}
+
+		public virtual char AsChar()
+		{
+			return Convert.ToChar(GetObject());
+		}
+
+		public virtual object GetFieldValue(FieldInfo field)
+		{
+			object target = GetObject();
+			// A boxed primitive paired with a struct field is read as a native address, and the
+			// struct is copied out of unmanaged memory at that address before the field is read.
+			if (target != null && field.DeclaringType.IsValueType && target.GetType().IsPrimitive)
+			{
+				target = Marshal.PtrToStructure(AsNativeInt(), field.DeclaringType);
+			}
+			return field.GetValue(target);
+		}
+
+		public virtual byte AsByte()
+		{
+			return Convert.ToByte(GetObject());
+		}
+
+		public virtual short AsInt16()
+		{
+			return Convert.ToInt16(GetObject());
+		}
+
+		public virtual void SetStoredInt(int value)
+		{
+			marker = value;
+		}
+
+		public virtual uint AsUInt32()
+		{
+			return Convert.ToUInt32(GetObject());
+		}
+
+		public static StackValue ComputeIndex(StackValue value)
+		{
+			int result = 0;
+			// Bit 64 of the stored int selects the float check; the result is 4 for NaN or
+			// infinity, otherwise 0.
+			if ((value.GetStoredInt() & 64) != 0)
+			{
+				float single = value.AsSingle();
+				if (float.IsNaN(single) || float.IsInfinity(single))
+				{
+					result = 4;
+				}
+			}
+			else
+			{
+				double number = value.AsDouble();
+				if (double.IsNaN(number) || double.IsInfinity(number))
+				{
+					result = 4;
+				}
+			}
+			return new IntValue(result);
+		}
+
+		protected StackValue()
+		{
+		}
+
+		public virtual sbyte AsSByte()
+		{
+			return Convert.ToSByte(GetObject());
+		}
+
+		public virtual ulong AsUInt64()
+		{
+			return Convert.ToUInt64(GetObject());
+		}
+
+		public virtual UIntPtr AsUIntPtr()
+		{
+			object value = GetObject();
+			// Only an exact boxed UIntPtr is accepted; other integer types throw rather than
+			// convert.
+			if (value != null && value.GetType() == typeof(UIntPtr))
+			{
+				return (UIntPtr)value;
+			}
+			throw new InvalidOperationException();
+		}
+
+		public virtual void SetFieldValue(FieldInfo field, object value)
+		{
+			object target = GetObject();
+			if (target != null && field.DeclaringType.IsValueType && target.GetType().IsPrimitive)
+			{
+				target = Marshal.PtrToStructure(AsNativeInt(), field.DeclaringType);
+			}
+			field.SetValue(target, value);
+			// FieldInfo.SetValue on a boxed struct changes only that box, so the changed copy is
+			// stored back; a reference-type target has already been changed in place.
+			if (target is ValueType)
+			{
+				AssignObject(target);
+			}
+		}
+	}
+
+	private sealed partial class NativeIntValue : ExprNode
+	{
+		private StackValue innerValue;
+
+		private UIntPtr nativeValue;
+
+		public override IntPtr AsNativeInt()
+		{
+			return innerValue.AsNativeInt();
+		}
+
+		public override short AsInt16()
+		{
+			return innerValue.AsInt16();
+		}
+
+		public override ulong AsUInt64()
+		{
+			return innerValue.AsUInt64();
+		}
+
+		public override bool AsBoolean()
+		{
+			// Tests the raw pointer, avoiding Convert, which has no UIntPtr conversion.
+			return nativeValue != UIntPtr.Zero;
+		}
+
+		public static StackValue WrapNativeValue(StackValue value)
+		{
+			if (IntPtr.Size == 4)
+			{
+				return ExprFactory.WrapValue(value);
+			}
+			return Dereference.ToLongValue(value);
+		}
+
+		public override long AsInt64()
+		{
+			return innerValue.AsInt64();
+		}
+
+		public override void AssignObject(object value)
+		{
+			// A value that is not a boxed UIntPtr throws InvalidCastException here; innerValue is
+			// rebuilt so every conversion follows the new nativeValue.
+			nativeValue = (UIntPtr)value;
+			innerValue = CreateFromNativeUInt(nativeValue);
+		}
+
+		public override byte AsByte()
+		{
+			return innerValue.AsByte();
+		}
+
+		public override uint AsUInt32()
+		{
+			return innerValue.AsUInt32();
+		}
+
+		public override sbyte AsSByte()
+		{
+			return innerValue.AsSByte();
+		}
+
+		public override double AsDouble()
+		{
+			return innerValue.AsDouble();
+		}
+
+		public override StackValue Clone()
+		{
+			return new NativeIntValue(nativeValue);
+		}
+
+		public override UIntPtr AsUIntPtr()
+		{
+			return nativeValue;
+		}
+
+		private static StackValue CreateFromNativeUInt(UIntPtr value)
+		{
+			if (IntPtr.Size == 4)
+			{
+				// On 32-bit the bits are reinterpreted, so 0xFFFFFFFF becomes -1.
+				return new IntValue((int)value.ToUInt32());
+			}
+			return new LongValue((long)value.ToUInt64());
+		}
+
+		public override object GetObject()
+		{
+			return nativeValue;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(UIntPtr);
+		}
+
+		public override ushort AsUInt16()
+		{
+			return innerValue.AsUInt16();
+		}
+
+		public override int AsInt32()
+		{
+			return innerValue.AsInt32();
+		}
+
+		public override float AsSingle()
+		{
+			return innerValue.AsSingle();
+		}
+	}
+
+	private sealed partial class WrappedValue : MemberValue
+	{
+		private StackValue wrappedValue;
+
+		public override Type GetValueType()
+		{
+			return wrappedValue.GetValueType();
+		}
+
+		public override StackValue Clone()
+		{
+			return new WrappedValue(wrappedValue);
+		}
+
+		public override object GetObject()
+		{
+			return wrappedValue.GetObject();
+		}
+
+		public override object GetFieldValue(FieldInfo field)
+		{
+			return wrappedValue.GetFieldValue(field);
+		}
+
+		public override void AssignObject(object value)
+		{
+			wrappedValue.AssignObject(value);
+		}
+
+		public override void SetFieldValue(FieldInfo field, object value)
+		{
+			wrappedValue.SetFieldValue(field, value);
+		}
+	}
+
+	private sealed partial class EnumValue : ExprNode
+	{
+		private StackValue underlyingValue;
+
+		private Enum enumValue;
+
+		public override double AsDouble()
+		{
+			return underlyingValue.AsDouble();
+		}
+
+		public override void AssignObject(object value)
+		{
+			// Without this check a null would cast and then fail with a NullReferenceException
+			// inside WrapEnum.
+			if (value == null)
+			{
+				throw new ArgumentException();
+			}
+			enumValue = (Enum)value;
+			underlyingValue = WrapEnum(enumValue);
+		}
+
+		public override UIntPtr AsUIntPtr()
+		{
+			ulong value;
+			// On 32-bit only the low 32 bits are read, so the UIntPtr constructor gets a value
+			// that fits instead of throwing OverflowException.
+			if (IntPtr.Size == 4)
+			{
+				value = AsUInt32();
+			}
+			else
+			{
+				value = AsUInt64();
+			}
+			return new UIntPtr(value);
+		}
+
+		public override float AsSingle()
+		{
+			return underlyingValue.AsSingle();
+		}
+
+		public override short AsInt16()
+		{
+			return underlyingValue.AsInt16();
+		}
+
+		public override ulong AsUInt64()
+		{
+			return underlyingValue.AsUInt64();
+		}
+
+		public override Type GetValueType()
+		{
+			return enumValue.GetType();
+		}
+
+		public override object GetObject()
+		{
+			return enumValue;
+		}
+
+		public override byte AsByte()
+		{
+			return underlyingValue.AsByte();
+		}
+
+		public override StackValue Clone()
+		{
+			return new EnumValue(enumValue);
+		}
+
+		public override sbyte AsSByte()
+		{
+			return underlyingValue.AsSByte();
+		}
+
+		public override ushort AsUInt16()
+		{
+			return underlyingValue.AsUInt16();
+		}
+
+		public override int AsInt32()
+		{
+			return underlyingValue.AsInt32();
+		}
+
+		public override IntPtr AsNativeInt()
+		{
+			long value;
+			// Same split as AsUIntPtr, so IntPtr never receives a value too wide for the process.
+			if (IntPtr.Size == 4)
+			{
+				value = AsInt32();
+			}
+			else
+			{
+				value = AsInt64();
+			}
+			return new IntPtr(value);
+		}
+
+		public override long AsInt64()
+		{
+			return underlyingValue.AsInt64();
+		}
+
+		private static StackValue WrapEnum(Enum value)
+		{
+			switch (value.GetTypeCode())
+			{
+			case TypeCode.SByte:
+			case TypeCode.Int16:
+			case TypeCode.Int32:
+				return new IntValue(Convert.ToInt32(value));
+			case TypeCode.Byte:
+			case TypeCode.UInt16:
+			case TypeCode.UInt32:
+				// Unsigned 32-bit values are reinterpreted, so 4000000000 becomes -294967296;
+				// 64-bit unsigned values wrap the same way into long.
+				return new IntValue((int)Convert.ToUInt32(value));
+			case TypeCode.Int64:
+				return new LongValue(Convert.ToInt64(value));
+			case TypeCode.UInt64:
+				return new LongValue((long)Convert.ToUInt64(value));
+			// Type codes outside the eight integer kinds throw.
+			default:
+				throw new InvalidOperationException();
+			}
+		}
+
+		public override uint AsUInt32()
+		{
+			return underlyingValue.AsUInt32();
+		}
+	}
+
+	private sealed partial class FieldMemberValue : MemberValue
+	{
+		private object targetObject;
+
+		private FieldInfo fieldInfo;
+
+		public override void AssignObject(object value)
+		{
+			// The field is read again on every access, and a value that is not a boxed int throws
+			// InvalidCastException.
+			ValueContainer container = (ValueContainer)fieldInfo.GetValue(targetObject);
+			container.SetIndex((int)value);
+		}
+
+		public override StackValue Clone()
+		{
+			return new FieldMemberValue(fieldInfo, targetObject);
+		}
+
+		public override object GetObject()
+		{
+			object value = fieldInfo.GetValue(targetObject);
+			return ((ValueContainer)value).GetIndex();
+		}
+	}
+
+	private abstract class MemberValue : ExprNode
+	{
+		protected MemberValue()
+		{
+		}
+
+		public override bool IsEmpty()
+		{
+			return true;
+		}
+	}
+
+	private sealed class Dereference : StackValue
+	{
+		private ulong storedValue;
+
+		public override ExprNode GetAccessor()
+		{
+			return new LongValue(AsInt64());
+		}
+
+		public override object GetObject()
+		{
+			return storedValue;
+		}
+
+		public override StackValue Clone()
+		{
+			return new Dereference(storedValue);
+		}
+
+		public override ushort AsUInt16()
+		{
+			return (ushort)storedValue;
+		}
+
+		/// <summary>
+		/// The unsigned value is reinterpreted, so ulong.MaxValue becomes -1.
+		/// </summary>
+		public static StackValue ToLongValue(StackValue value)
+		{
+			return new LongValue((long)value.AsUInt64());
+		}
+
+		public override long AsInt64()
+		{
+			return (long)storedValue;
+		}
+
+		public override ulong AsUInt64()
+		{
+			return storedValue;
+		}
+
+		public override int AsInt32()
+		{
+			return (int)storedValue;
+		}
+
+		public override sbyte AsSByte()
+		{
+			return (sbyte)storedValue;
+		}
+
+		public override uint AsUInt32()
+		{
+			return (uint)storedValue;
+		}
+
+		public override void AssignObject(object value)
+		{
+			// Negative or too-large input throws OverflowException; the narrowing getters below
+			// then truncate, so 0x100000005 reads as 5 through AsInt32.
+			storedValue = Convert.ToUInt64(value);
+		}
+
+		public override short AsInt16()
+		{
+			return (short)storedValue;
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(ulong);
+		}
+
+		public override byte AsByte()
+		{
+			return (byte)storedValue;
+		}
+
+		public Dereference(ulong value)
+		{
+			storedValue = value;
+		}
+	}
+
+	private sealed partial class MethodSignature
+	{
+		private Type[] genericArguments;
+
+		private uint elementCount;
+
+		private Type resolvedType;
+
+		private ElementType elementType;
+
+		public void ReadSignature(byte[] data, Module module)
+		{
+			ByteReader reader = new ByteReader(data);
+			elementType = (ElementType)reader.ReadByte();
+			// The first byte tested against this mask decides whether a count comes next, so these
+			// reads must stay in this order on the one sequential reader.
+			if (((int)elementType & 0x3436DA31) != 0)
+			{
+				elementCount = reader.ReadVarUInt();
+			}
+			// Only the low four bits choose the layout of the rest of the data.
+			switch ((ElementType)((int)elementType & 0xF))
+			{
+			case ElementType.Option0:
+			case ElementType.Option1:
+			case ElementType.Option2:
+			case ElementType.Option3:
+			case ElementType.Option4:
+			case ElementType.Option5:
+			case ElementType.Option8:
+			case ElementType.Option9:
+			case ElementType.Option11:
+				{
+					// This layout is a count, then one type, then that many argument types; a
+					// count of zero leaves an empty array.
+					uint count = reader.ReadVarUInt();
+					resolvedType = reader.ReadType(module);
+					genericArguments = new Type[count];
+					for (int i = 0; i < count; i++)
+					{
+						genericArguments[i] = reader.ReadType(module);
+					}
+					return;
+				}
+			case ElementType.Option6:
+				resolvedType = reader.ReadType(module);
+				return;
+			case ElementType.Option7:
+			case ElementType.Option10:
+				{
+					uint count = reader.ReadVarUInt();
+					genericArguments = new Type[count];
+					for (int i = 0; i < count; i++)
+					{
+						genericArguments[i] = reader.ReadType(module);
+					}
+					return;
+				}
+			default:
+				// Any unlisted layout throws a COMException carrying this fixed HRESULT.
+				throw new COMException(null, unchecked((int)0x80131239));
+			}
+		}
+	}
+}
