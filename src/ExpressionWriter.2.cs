@@ -186,6 +186,11 @@ public partial class ExpressionWriter
     {
         private short shortValue;
 
+        public ShortReference(short value)
+        {
+            shortValue = value;
+        }
+
         public override ExprNode GetAccessor()
         {
             return new IntValue(AsInt32());
@@ -251,6 +256,11 @@ public partial class ExpressionWriter
     {
         private object target;
 
+        public HandleValue(object value)
+        {
+            target = value;
+        }
+
         public override StackValue Clone()
         {
             // The clone copies every instance field into a new instance, which gives it a separate
@@ -293,6 +303,12 @@ public partial class ExpressionWriter
         private Type valueType;
 
         private IntPtr address;
+
+        public PointerOperand(IntPtr address, Type valueType)
+        {
+            this.address = address;
+            this.valueType = valueType;
+        }
 
         public override void AssignObject(object value)
         {
@@ -401,7 +417,7 @@ public partial class ExpressionWriter
             throw new ArgumentException();
         }
 
-        public override UIntPtr GetNativeUInt()
+        public override UIntPtr AsUIntPtr()
         {
             long value;
             // On 32-bit processes only four bytes are read. The cast to uint zero-extends them, so
@@ -460,7 +476,7 @@ public partial class ExpressionWriter
             return new PointerOperand(address, valueType);
         }
 
-        public override IntPtr GetNativeInt()
+        public override IntPtr AsNativeInt()
         {
             long value;
             // On 32-bit processes the four-byte read is sign-extended into the long. The value
@@ -479,6 +495,90 @@ public partial class ExpressionWriter
         private StackValue inner;
 
         private IntPtr handle;
+
+        public PointerValue(IntPtr pointer)
+        {
+            handle = pointer;
+            inner = FromIntPtr(pointer);
+        }
+
+        public override void AssignObject(object value)
+        {
+            // A value that is not a boxed IntPtr throws InvalidCastException here; inner is rebuilt
+            // so every conversion follows the new handle.
+            handle = (IntPtr)value;
+            inner = FromIntPtr(handle);
+        }
+
+        public override StackValue Clone()
+        {
+            return new PointerValue(handle);
+        }
+
+        public override Type GetValueType()
+        {
+            return typeof(IntPtr);
+        }
+
+        public override bool AsBoolean()
+        {
+            return handle != IntPtr.Zero;
+        }
+
+        public override IntPtr AsNativeInt()
+        {
+            return handle;
+        }
+
+        public override short AsInt16()
+        {
+            return inner.AsInt16();
+        }
+
+        public override ulong AsUInt64()
+        {
+            return inner.AsUInt64();
+        }
+
+        public override long AsInt64()
+        {
+            return inner.AsInt64();
+        }
+
+        public override byte AsByte()
+        {
+            return inner.AsByte();
+        }
+
+        public override uint AsUInt32()
+        {
+            return inner.AsUInt32();
+        }
+
+        public override sbyte AsSByte()
+        {
+            return inner.AsSByte();
+        }
+
+        public override double AsDouble()
+        {
+            return inner.AsDouble();
+        }
+
+        public override ushort AsUInt16()
+        {
+            return inner.AsUInt16();
+        }
+
+        public override int AsInt32()
+        {
+            return inner.AsInt32();
+        }
+
+        public override float AsSingle()
+        {
+            return inner.AsSingle();
+        }
 
         private static StackValue FromIntPtr(IntPtr pointer)
         {

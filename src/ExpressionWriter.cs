@@ -6,6 +6,14 @@ public partial class ExpressionWriter
 {
 	private abstract partial class StackValue
 	{
+		private int marker;
+
+		public abstract object GetObject();
+
+		public abstract void AssignObject(object value);
+
+		public abstract StackValue Clone();
+
 		public virtual bool AsBoolean()
 		{
 			return Convert.ToBoolean(GetObject());
@@ -167,12 +175,28 @@ public partial class ExpressionWriter
 			throw new InvalidOperationException();
 		}
 
+		public virtual IntPtr AsNativeInt()
+		{
+			object value = GetObject();
+			// Like AsUIntPtr, only an exact boxed IntPtr is accepted.
+			if (value != null && value.GetType() == typeof(IntPtr))
+			{
+				return (IntPtr)value;
+			}
+			throw new InvalidOperationException();
+		}
+
 		public virtual void SetFieldValue(FieldInfo field, object value)
 		{
 			object target = GetObject();
 			if (target != null && field.DeclaringType.IsValueType && target.GetType().IsPrimitive)
 			{
-				target = Marshal.PtrToStructure(AsNativeInt(), field.DeclaringType);
+				// The struct read from the native address is changed and written back to it.
+				IntPtr address = AsNativeInt();
+				target = Marshal.PtrToStructure(address, field.DeclaringType);
+				field.SetValue(target, value);
+				Marshal.StructureToPtr(target, address, false);
+				return;
 			}
 			field.SetValue(target, value);
 			// FieldInfo.SetValue on a boxed struct changes only that box, so the changed copy is
@@ -189,6 +213,12 @@ public partial class ExpressionWriter
 		private StackValue innerValue;
 
 		private UIntPtr nativeValue;
+
+		public NativeIntValue(UIntPtr value)
+		{
+			nativeValue = value;
+			innerValue = CreateFromNativeUInt(value);
+		}
 
 		public override IntPtr AsNativeInt()
 		{
@@ -303,6 +333,11 @@ public partial class ExpressionWriter
 	{
 		private StackValue wrappedValue;
 
+		public WrappedValue(StackValue value)
+		{
+			wrappedValue = value;
+		}
+
 		public override Type GetValueType()
 		{
 			return wrappedValue.GetValueType();
@@ -339,6 +374,12 @@ public partial class ExpressionWriter
 		private StackValue underlyingValue;
 
 		private Enum enumValue;
+
+		public EnumValue(Enum value)
+		{
+			enumValue = value;
+			underlyingValue = WrapEnum(value);
+		}
 
 		public override double AsDouble()
 		{
@@ -478,6 +519,12 @@ public partial class ExpressionWriter
 		private object targetObject;
 
 		private FieldInfo fieldInfo;
+
+		public FieldMemberValue(FieldInfo field, object target)
+		{
+			fieldInfo = field;
+			targetObject = target;
+		}
 
 		public override void AssignObject(object value)
 		{
@@ -656,6 +703,344 @@ public partial class ExpressionWriter
 				}
 			default:
 				// Any unlisted layout throws a COMException carrying this fixed HRESULT.
+				throw new COMException(null, unchecked((int)0x80131239));
+			}
+		}
+	}
+
+	private abstract class ExprNode : StackValue
+	{
+	}
+
+	private sealed class IntValue : ExprNode
+	{
+		private int intValue;
+
+		public IntValue(int value)
+		{
+			intValue = value;
+		}
+
+		public static StackValue Divide(StackValue left, StackValue right)
+		{
+			return new IntValue(left.AsInt32() / right.AsInt32());
+		}
+
+		public override object GetObject()
+		{
+			return intValue;
+		}
+
+		public override void AssignObject(object value)
+		{
+			// This conversion is range-checked, so a value that does not fit throws OverflowException.
+			intValue = Convert.ToInt32(value);
+		}
+
+		public override StackValue Clone()
+		{
+			return new IntValue(intValue);
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(int);
+		}
+
+		public override IntPtr AsNativeInt()
+		{
+			return new IntPtr(intValue);
+		}
+
+		public override byte AsByte()
+		{
+			return (byte)intValue;
+		}
+
+		public override sbyte AsSByte()
+		{
+			return (sbyte)intValue;
+		}
+
+		public override short AsInt16()
+		{
+			return (short)intValue;
+		}
+
+		public override ushort AsUInt16()
+		{
+			return (ushort)intValue;
+		}
+
+		public override int AsInt32()
+		{
+			return intValue;
+		}
+
+		public override uint AsUInt32()
+		{
+			return (uint)intValue;
+		}
+
+		public override long AsInt64()
+		{
+			return (long)intValue;
+		}
+
+		public override ulong AsUInt64()
+		{
+			return (ulong)intValue;
+		}
+	}
+
+	private sealed class LongValue : ExprNode
+	{
+		private long longValue;
+
+		public LongValue(long value)
+		{
+			longValue = value;
+		}
+
+		public static StackValue Divide(StackValue left, StackValue right)
+		{
+			return new LongValue(left.AsInt64() / right.AsInt64());
+		}
+
+		public override object GetObject()
+		{
+			return longValue;
+		}
+
+		public override void AssignObject(object value)
+		{
+			// This conversion is range-checked, so a value that does not fit throws OverflowException.
+			longValue = Convert.ToInt64(value);
+		}
+
+		public override StackValue Clone()
+		{
+			return new LongValue(longValue);
+		}
+
+		public override Type GetValueType()
+		{
+			return typeof(long);
+		}
+
+		public override IntPtr AsNativeInt()
+		{
+			return new IntPtr(longValue);
+		}
+
+		public override byte AsByte()
+		{
+			return (byte)longValue;
+		}
+
+		public override sbyte AsSByte()
+		{
+			return (sbyte)longValue;
+		}
+
+		public override short AsInt16()
+		{
+			return (short)longValue;
+		}
+
+		public override ushort AsUInt16()
+		{
+			return (ushort)longValue;
+		}
+
+		public override int AsInt32()
+		{
+			return (int)longValue;
+		}
+
+		public override uint AsUInt32()
+		{
+			return (uint)longValue;
+		}
+
+		public override long AsInt64()
+		{
+			return longValue;
+		}
+
+		public override ulong AsUInt64()
+		{
+			return (ulong)longValue;
+		}
+	}
+
+	private static class ExprFactory
+	{
+		/// <summary>
+		/// The unsigned value is reinterpreted, so uint.MaxValue becomes -1.
+		/// </summary>
+		public static StackValue WrapValue(StackValue value)
+		{
+			return new IntValue((int)value.AsUInt32());
+		}
+	}
+
+	private sealed class ValueContainer
+	{
+		private int index;
+
+		public int GetIndex()
+		{
+			return index;
+		}
+
+		public void SetIndex(int value)
+		{
+			index = value;
+		}
+	}
+
+	private enum ElementType
+	{
+		Option0,
+		Option1,
+		Option2,
+		Option3,
+		Option4,
+		Option5,
+		Option6,
+		Option7,
+		Option8,
+		Option9,
+		Option10,
+		Option11
+	}
+
+	private sealed class ByteReader
+	{
+		// The metadata tables that a TypeDefOrRef coded index names by its low two bits.
+		private static readonly int[] typeTables = { 0x02000000, 0x01000000, 0x1B000000 };
+
+		private byte[] data;
+
+		private int position;
+
+		public ByteReader(byte[] data)
+		{
+			this.data = data;
+		}
+
+		public byte ReadByte()
+		{
+			return data[position++];
+		}
+
+		public uint ReadVarUInt()
+		{
+			// A compressed unsigned integer (ECMA-335 II.23.2): one byte below 0x80, two bytes
+			// after a 10 prefix and four after 110, the first byte without its prefix highest.
+			uint first = ReadByte();
+			if ((first & 0x80) == 0)
+			{
+				return first;
+			}
+			if ((first & 0x40) == 0)
+			{
+				return ((first & 0x3F) << 8) | ReadByte();
+			}
+			return ((first & 0x1F) << 24) | ((uint)ReadByte() << 16) | ((uint)ReadByte() << 8) | ReadByte();
+		}
+
+		public Type ReadType(Module module)
+		{
+			// One type of a signature, chosen by its element type (ECMA-335 II.23.2.12).
+			byte elementType = ReadByte();
+			switch (elementType)
+			{
+			case 0x01:
+				return typeof(void);
+			case 0x02:
+				return typeof(bool);
+			case 0x03:
+				return typeof(char);
+			case 0x04:
+				return typeof(sbyte);
+			case 0x05:
+				return typeof(byte);
+			case 0x06:
+				return typeof(short);
+			case 0x07:
+				return typeof(ushort);
+			case 0x08:
+				return typeof(int);
+			case 0x09:
+				return typeof(uint);
+			case 0x0A:
+				return typeof(long);
+			case 0x0B:
+				return typeof(ulong);
+			case 0x0C:
+				return typeof(float);
+			case 0x0D:
+				return typeof(double);
+			case 0x0E:
+				return typeof(string);
+			case 0x16:
+				return typeof(TypedReference);
+			case 0x18:
+				return typeof(IntPtr);
+			case 0x19:
+				return typeof(UIntPtr);
+			case 0x1C:
+				return typeof(object);
+			case 0x0F:
+				return ReadType(module).MakePointerType();
+			case 0x10:
+				return ReadType(module).MakeByRefType();
+			case 0x11:
+			case 0x12:
+				{
+					uint index = ReadVarUInt();
+					return module.ResolveType(typeTables[index & 3] | (int)(index >> 2));
+				}
+			case 0x14:
+				{
+					// The rank comes first, then the sizes and the lower bounds, each after its count.
+					Type arrayElement = ReadType(module);
+					int rank = (int)ReadVarUInt();
+					uint sizes = ReadVarUInt();
+					for (uint i = 0; i < sizes; i++)
+					{
+						ReadVarUInt();
+					}
+					uint bounds = ReadVarUInt();
+					for (uint i = 0; i < bounds; i++)
+					{
+						ReadVarUInt();
+					}
+					return arrayElement.MakeArrayType(rank);
+				}
+			case 0x15:
+				{
+					Type definition = ReadType(module);
+					Type[] arguments = new Type[ReadVarUInt()];
+					for (int i = 0; i < arguments.Length; i++)
+					{
+						arguments[i] = ReadType(module);
+					}
+					return definition.MakeGenericType(arguments);
+				}
+			case 0x1D:
+				return ReadType(module).MakeArrayType();
+			case 0x1F:
+			case 0x20:
+				// A required or optional custom modifier: its coded index is read past.
+				ReadVarUInt();
+				return ReadType(module);
+			case 0x45:
+				// A pinned local: the type follows.
+				return ReadType(module);
+			default:
 				throw new COMException(null, unchecked((int)0x80131239));
 			}
 		}
