@@ -315,7 +315,9 @@ public partial class ExpressionWriter
             if (value == null)
                 throw new ArgumentException();
 
-            if (valueType.IsValueType)
+            // Structs, and IntPtr and UIntPtr, which have no type code of their own, are marshalled;
+            // the other primitives take the switch below, which writes their managed width.
+            if (valueType.IsValueType && (!valueType.IsPrimitive || Type.GetTypeCode(valueType) == TypeCode.Object))
             {
                 // Passing false means the memory's previous contents are not freed before the
                 // structure is written over them.
@@ -325,10 +327,13 @@ public partial class ExpressionWriter
 
             // The write width follows the runtime type of value, not valueType. Unsigned values
             // are written through a signed cast that keeps the same bits, so a uint of 0xFFFFFFFF
-            // is stored as the int -1. Single and Double are stored as their raw bit patterns. Any
-            // other type code, such as Boolean or String, throws.
+            // is stored as the int -1. Single and Double are stored as their raw bit patterns, and
+            // Boolean as one byte. Any other type code, such as String, throws.
             switch (Type.GetTypeCode(value.GetType()))
             {
+                case TypeCode.Boolean:
+                    Marshal.WriteByte(address, Convert.ToBoolean(value) ? (byte)1 : (byte)0);
+                    break;
                 case TypeCode.Char:
                     Marshal.WriteInt16(address, Convert.ToChar(value));
                     break;
@@ -384,11 +389,15 @@ public partial class ExpressionWriter
 
         public override object GetObject()
         {
-            if (valueType.IsValueType)
+            // Primitives other than IntPtr and UIntPtr are read at their managed width below, not
+            // marshalled, which would read a char as one ANSI byte and a bool as four bytes.
+            if (valueType.IsValueType && (!valueType.IsPrimitive || Type.GetTypeCode(valueType) == TypeCode.Object))
                 return Marshal.PtrToStructure(address, valueType);
 
             switch (Type.GetTypeCode(valueType))
             {
+                case TypeCode.Boolean:
+                    return Marshal.ReadByte(address) != 0;
                 case TypeCode.Char:
                     // Reading through ushort keeps the 16 bits of the character unchanged.
                     return (char)(ushort)Marshal.ReadInt16(address);

@@ -657,9 +657,9 @@ public partial class ExpressionWriter
 		{
 			ByteReader reader = new ByteReader(data);
 			elementType = (ElementType)reader.ReadByte();
-			// The first byte tested against this mask decides whether a count comes next, so these
+			// The GENERIC flag (0x10) of the first byte says whether a count comes next, so these
 			// reads must stay in this order on the one sequential reader.
-			if (((int)elementType & 0x3436DA31) != 0)
+			if (((int)elementType & 0x10) != 0)
 			{
 				elementCount = reader.ReadVarUInt();
 			}

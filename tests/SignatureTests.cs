@@ -21,6 +21,11 @@ public partial class ExpressionWriter
 			return null;
 		}
 
+		private long Scale(int factor)
+		{
+			return 0;
+		}
+
 		private static MethodSignature Read(MemberInfo member)
 		{
 			MethodSignature signature = new MethodSignature();
@@ -29,13 +34,16 @@ public partial class ExpressionWriter
 		}
 
 		[Fact]
-		public void StaticMethodSignatureGivesItsTypes()
+		public void MethodSignaturesGiveTheirTypes()
 		{
 			MethodSignature signature = Read(typeof(SignatureTests).GetMethod("Sample", BindingFlags.NonPublic | BindingFlags.Static));
 			Assert.Equal(typeof(List<Holder>), signature.ReturnType);
 			Assert.Equal(new[] { typeof(int), typeof(string).MakeByRefType(), typeof(Holder[]) }, signature.GetParameterTypes());
 			Assert.Equal(CallingConvention.Winapi, signature.CallingConvention);
 			Assert.True(signature.HasModifiers);
+			MethodSignature instance = Read(typeof(SignatureTests).GetMethod("Scale", BindingFlags.NonPublic | BindingFlags.Instance));
+			Assert.Equal(typeof(long), instance.ReturnType);
+			Assert.Equal(new[] { typeof(int) }, instance.GetParameterTypes());
 		}
 
 		[Fact]

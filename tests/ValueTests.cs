@@ -145,6 +145,14 @@ public partial class ExpressionWriter
 				PointerOperand point = new PointerOperand(address, typeof(Point));
 				point.AssignObject(new Point { X = 2, Y = 3 });
 				Assert.Equal(new Point { X = 2, Y = 3 }, point.GetObject());
+				PointerOperand letter = new PointerOperand(address, typeof(char));
+				letter.AssignObject('\u03A9');
+				Assert.Equal('\u03A9', letter.GetObject());
+				PointerOperand flag = new PointerOperand(address, typeof(bool));
+				Marshal.WriteInt64(address, 0x100);
+				Assert.Equal(false, flag.GetObject());
+				flag.AssignObject(true);
+				Assert.Equal(0x101L, Marshal.ReadInt64(address));
 				Assert.Throws<ArgumentException>(() => number.AssignObject("text"));
 				Assert.Throws<ArgumentException>(() => number.AssignObject(null));
 			}
