@@ -18,18 +18,18 @@ public partial class ExpressionWriter
         {
             get
             {
-                // The low four bits of elementType select the convention. Values 1 to 4 map to
-                // Cdecl, StdCall, ThisCall and FastCall, and every other value falls back to
-                // Winapi.
-                switch ((int)elementType & 15)
+                // The low four bits of signatureKind select the convention. The kinds C, StdCall,
+                // ThisCall and FastCall map to Cdecl, StdCall, ThisCall and FastCall, and every
+                // other kind falls back to Winapi.
+                switch ((SignatureKind)((int)signatureKind & 15))
                 {
-                    case 1:
+                    case SignatureKind.C:
                         return System.Runtime.InteropServices.CallingConvention.Cdecl;
-                    case 2:
+                    case SignatureKind.StdCall:
                         return System.Runtime.InteropServices.CallingConvention.StdCall;
-                    case 3:
+                    case SignatureKind.ThisCall:
                         return System.Runtime.InteropServices.CallingConvention.ThisCall;
-                    case 4:
+                    case SignatureKind.FastCall:
                         return System.Runtime.InteropServices.CallingConvention.FastCall;
                 }
 
@@ -43,21 +43,21 @@ public partial class ExpressionWriter
             {
                 // This masks the same low four bits as CallingConvention. Values 0 to 5, 9 and 11
                 // report true, and every other value reports false.
-                switch ((ElementType)((int)elementType & 15))
+                switch ((SignatureKind)((int)signatureKind & 15))
                 {
-                    case ElementType.Option0:
-                    case (ElementType)1:
-                    case (ElementType)2:
-                    case ElementType.Option3:
-                    case (ElementType)4:
-                    case ElementType.Option5:
-                    case ElementType.Option9:
-                    case ElementType.Option11:
+                    case SignatureKind.Default:
+                    case SignatureKind.C:
+                    case SignatureKind.StdCall:
+                    case SignatureKind.ThisCall:
+                    case SignatureKind.FastCall:
+                    case SignatureKind.VarArg:
+                    case SignatureKind.Unmanaged:
+                    case SignatureKind.NativeVarArg:
                         return true;
-                    case ElementType.Option6:
-                    case (ElementType)7:
-                    case (ElementType)8:
-                    case ElementType.Option10:
+                    case SignatureKind.Field:
+                    case SignatureKind.LocalSig:
+                    case SignatureKind.Property:
+                    case SignatureKind.GenericInst:
                         return false;
                 }
 

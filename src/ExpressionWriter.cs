@@ -651,30 +651,30 @@ public partial class ExpressionWriter
 
 		private Type resolvedType;
 
-		private ElementType elementType;
+		private SignatureKind signatureKind;
 
 		public void ReadSignature(byte[] data, Module module)
 		{
 			ByteReader reader = new ByteReader(data);
-			elementType = (ElementType)reader.ReadByte();
+			signatureKind = (SignatureKind)reader.ReadByte();
 			// The GENERIC flag (0x10) of the first byte says whether a count comes next, so these
 			// reads must stay in this order on the one sequential reader.
-			if (((int)elementType & 0x10) != 0)
+			if (((int)signatureKind & 0x10) != 0)
 			{
 				elementCount = reader.ReadVarUInt();
 			}
 			// Only the low four bits choose the layout of the rest of the data.
-			switch ((ElementType)((int)elementType & 0xF))
+			switch ((SignatureKind)((int)signatureKind & 0xF))
 			{
-			case ElementType.Option0:
-			case ElementType.Option1:
-			case ElementType.Option2:
-			case ElementType.Option3:
-			case ElementType.Option4:
-			case ElementType.Option5:
-			case ElementType.Option8:
-			case ElementType.Option9:
-			case ElementType.Option11:
+			case SignatureKind.Default:
+			case SignatureKind.C:
+			case SignatureKind.StdCall:
+			case SignatureKind.ThisCall:
+			case SignatureKind.FastCall:
+			case SignatureKind.VarArg:
+			case SignatureKind.Property:
+			case SignatureKind.Unmanaged:
+			case SignatureKind.NativeVarArg:
 				{
 					// This layout is a count, then one type, then that many argument types; a
 					// count of zero leaves an empty array.
@@ -687,11 +687,11 @@ public partial class ExpressionWriter
 					}
 					return;
 				}
-			case ElementType.Option6:
+			case SignatureKind.Field:
 				resolvedType = reader.ReadType(module);
 				return;
-			case ElementType.Option7:
-			case ElementType.Option10:
+			case SignatureKind.LocalSig:
+			case SignatureKind.GenericInst:
 				{
 					uint count = reader.ReadVarUInt();
 					genericArguments = new Type[count];
@@ -900,20 +900,20 @@ public partial class ExpressionWriter
 		}
 	}
 
-	private enum ElementType
+	private enum SignatureKind
 	{
-		Option0,
-		Option1,
-		Option2,
-		Option3,
-		Option4,
-		Option5,
-		Option6,
-		Option7,
-		Option8,
-		Option9,
-		Option10,
-		Option11
+		Default,
+		C,
+		StdCall,
+		ThisCall,
+		FastCall,
+		VarArg,
+		Field,
+		LocalSig,
+		Property,
+		Unmanaged,
+		GenericInst,
+		NativeVarArg
 	}
 
 	private sealed class ByteReader
