@@ -10,7 +10,7 @@ public partial class ExpressionWriter
         {
             get
             {
-                return resolvedType;
+                return returnType;
             }
         }
 
@@ -67,7 +67,7 @@ public partial class ExpressionWriter
 
         public Type[] GetParameterTypes()
         {
-            return genericArguments;
+            return parameterTypes;
         }
     }
 

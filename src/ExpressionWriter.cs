@@ -645,11 +645,11 @@ public partial class ExpressionWriter
 
 	private sealed partial class MethodSignature
 	{
-		private Type[] genericArguments;
+		private Type[] parameterTypes;
 
-		private uint elementCount;
+		private uint genericParameterCount;
 
-		private Type resolvedType;
+		private Type returnType;
 
 		private SignatureKind signatureKind;
 
@@ -661,7 +661,7 @@ public partial class ExpressionWriter
 			// reads must stay in this order on the one sequential reader.
 			if (((int)signatureKind & 0x10) != 0)
 			{
-				elementCount = reader.ReadVarUInt();
+				genericParameterCount = reader.ReadVarUInt();
 			}
 			// Only the low four bits choose the layout of the rest of the data.
 			switch ((SignatureKind)((int)signatureKind & 0xF))
@@ -679,25 +679,25 @@ public partial class ExpressionWriter
 					// This layout is a count, then one type, then that many argument types; a
 					// count of zero leaves an empty array.
 					uint count = reader.ReadVarUInt();
-					resolvedType = reader.ReadType(module);
-					genericArguments = new Type[count];
+					returnType = reader.ReadType(module);
+					parameterTypes = new Type[count];
 					for (int i = 0; i < count; i++)
 					{
-						genericArguments[i] = reader.ReadType(module);
+						parameterTypes[i] = reader.ReadType(module);
 					}
 					return;
 				}
 			case SignatureKind.Field:
-				resolvedType = reader.ReadType(module);
+				returnType = reader.ReadType(module);
 				return;
 			case SignatureKind.LocalSig:
 			case SignatureKind.GenericInst:
 				{
 					uint count = reader.ReadVarUInt();
-					genericArguments = new Type[count];
+					parameterTypes = new Type[count];
 					for (int i = 0; i < count; i++)
 					{
-						genericArguments[i] = reader.ReadType(module);
+						parameterTypes[i] = reader.ReadType(module);
 					}
 					return;
 				}
