@@ -37,12 +37,12 @@ public partial class ExpressionWriter
             }
         }
 
-        public bool HasModifiers
+        public bool IsMethod
         {
             get
             {
-                // This masks the same low four bits as CallingConvention. Values 0 to 5, 9 and 11
-                // report true, and every other value reports false.
+                // This masks the same low four bits as CallingConvention. The method kinds report
+                // true, and every other kind reports false.
                 switch ((SignatureKind)((int)signatureKind & 15))
                 {
                     case SignatureKind.Default:

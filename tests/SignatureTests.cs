@@ -40,7 +40,7 @@ public partial class ExpressionWriter
 			Assert.Equal(typeof(List<Holder>), signature.ReturnType);
 			Assert.Equal(new[] { typeof(int), typeof(string).MakeByRefType(), typeof(Holder[]) }, signature.GetParameterTypes());
 			Assert.Equal(CallingConvention.Winapi, signature.CallingConvention);
-			Assert.True(signature.HasModifiers);
+			Assert.True(signature.IsMethod);
 			MethodSignature instance = Read(typeof(SignatureTests).GetMethod("Scale", BindingFlags.NonPublic | BindingFlags.Instance));
 			Assert.Equal(typeof(long), instance.ReturnType);
 			Assert.Equal(new[] { typeof(int) }, instance.GetParameterTypes());
@@ -51,7 +51,7 @@ public partial class ExpressionWriter
 		{
 			MethodSignature array = Read(typeof(SignatureTests).GetField("grid"));
 			Assert.Equal(typeof(double[,]), array.ReturnType);
-			Assert.False(array.HasModifiers);
+			Assert.False(array.IsMethod);
 			Assert.Equal(typeof(int), Read(typeof(SignatureTests).GetField("counter")).ReturnType);
 			int index = (typeof(Holder).MetadataToken & 0xFFFFFF) << 2;
 			foreach (byte[] data in new[] { new byte[] { 0x06, 0x12, (byte)(0x80 | index >> 8), (byte)index }, new byte[] { 0x06, 0x12, 0xC0, 0, (byte)(index >> 8), (byte)index } })
