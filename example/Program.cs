@@ -11,7 +11,7 @@ public partial class ExpressionWriter
 
 	public static void Main()
 	{
-		StackValue quotient = PointerValue.Combine(new PointerValue(new IntPtr(-9)), new IntValue(2));
+		StackValue quotient = PointerValue.Divide(new PointerValue(new IntPtr(-9)), new IntValue(2));
 		Console.WriteLine("-9 / 2 at native width: " + quotient.AsInt64());
 		Console.WriteLine("UInt32 enum 4000000000 read as unsigned: " + new EnumValue(Large.Value).AsUInt32());
 		IntPtr address = Marshal.AllocHGlobal(8);

@@ -605,7 +605,7 @@ public partial class ExpressionWriter
             return handle;
         }
 
-        public static StackValue Combine(StackValue left, StackValue right)
+        public static StackValue Divide(StackValue left, StackValue right)
         {
             // The division uses the arithmetic that matches the native pointer width: Int64 when
             // IntPtr.Size is not 4, and Int32 otherwise.

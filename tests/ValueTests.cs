@@ -208,7 +208,7 @@ public partial class ExpressionWriter
 		[Fact]
 		public void ArithmeticRunsAtNativeWidth()
 		{
-			Assert.Equal(-4L, PointerValue.Combine(new PointerValue(new IntPtr(-9)), new IntValue(2)).AsInt64());
+			Assert.Equal(-4L, PointerValue.Divide(new PointerValue(new IntPtr(-9)), new IntValue(2)).AsInt64());
 			Assert.Equal(3000000000u, NativeIntValue.WrapNativeValue(new LongValue(3000000000)).AsUInt32());
 		}
 	}
