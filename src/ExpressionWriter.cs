@@ -52,7 +52,7 @@ public partial class ExpressionWriter
 			throw new InvalidOperationException();
 		}
 
-		public static StackValue FindTypeIndex(StackValue value, Type targetType)
+		public static StackValue GetTypeMatchFlag(StackValue value, Type targetType)
 		{
 			object obj = value.GetObject();
 			int result = 0;
@@ -125,7 +125,7 @@ public partial class ExpressionWriter
 			return Convert.ToUInt32(GetObject());
 		}
 
-		public static StackValue ComputeIndex(StackValue value)
+		public static StackValue GetNonFiniteFlag(StackValue value)
 		{
 			int result = 0;
 			// Bit 64 of the stored int selects the float check; the result is 4 for NaN or

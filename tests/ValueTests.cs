@@ -193,16 +193,16 @@ public partial class ExpressionWriter
 		}
 
 		[Fact]
-		public void FlagChecksGiveTheirIndex()
+		public void FlagChecksGiveTheirFlag()
 		{
-			Assert.Equal(8, StackValue.FindTypeIndex(new HandleValue(null), typeof(string)).AsInt32());
-			Assert.Equal(8, StackValue.FindTypeIndex(new IntValue(1), typeof(ValueType)).AsInt32());
-			Assert.Equal(0, StackValue.FindTypeIndex(new IntValue(1), typeof(string)).AsInt32());
+			Assert.Equal(8, StackValue.GetTypeMatchFlag(new HandleValue(null), typeof(string)).AsInt32());
+			Assert.Equal(8, StackValue.GetTypeMatchFlag(new IntValue(1), typeof(ValueType)).AsInt32());
+			Assert.Equal(0, StackValue.GetTypeMatchFlag(new IntValue(1), typeof(string)).AsInt32());
 			HandleValue large = new HandleValue(1e300);
-			Assert.Equal(0, StackValue.ComputeIndex(large).AsInt32());
+			Assert.Equal(0, StackValue.GetNonFiniteFlag(large).AsInt32());
 			large.SetStoredInt(64);
-			Assert.Equal(4, StackValue.ComputeIndex(large).AsInt32());
-			Assert.Equal(4, StackValue.ComputeIndex(new HandleValue(double.NaN)).AsInt32());
+			Assert.Equal(4, StackValue.GetNonFiniteFlag(large).AsInt32());
+			Assert.Equal(4, StackValue.GetNonFiniteFlag(new HandleValue(double.NaN)).AsInt32());
 		}
 
 		[Fact]
