@@ -6,7 +6,7 @@ public partial class ExpressionWriter
 {
 	private abstract partial class StackValue
 	{
-		private int marker;
+		private int storedInt;
 
 		public abstract object GetObject();
 
@@ -21,7 +21,7 @@ public partial class ExpressionWriter
 
 		public virtual int GetStoredInt()
 		{
-			return marker;
+			return storedInt;
 		}
 
 		public virtual ushort AsUInt16()
@@ -117,7 +117,7 @@ public partial class ExpressionWriter
 
 		public virtual void SetStoredInt(int value)
 		{
-			marker = value;
+			storedInt = value;
 		}
 
 		public virtual uint AsUInt32()
