@@ -399,8 +399,7 @@ public partial class ExpressionWriter
                 case TypeCode.Boolean:
                     return Marshal.ReadByte(address) != 0;
                 case TypeCode.Char:
-                    // Reading through ushort keeps the 16 bits of the character unchanged.
-                    return (char)(ushort)Marshal.ReadInt16(address);
+                    return (char)Marshal.ReadInt16(address);
                 case TypeCode.SByte:
                     return (sbyte)Marshal.ReadByte(address);
                 case TypeCode.Byte:

@@ -530,8 +530,7 @@ public partial class ExpressionWriter
 		{
 			// The field is read again on every access, and a value that is not a boxed int throws
 			// InvalidCastException.
-			ValueContainer container = (ValueContainer)fieldInfo.GetValue(targetObject);
-			container.SetIndex((int)value);
+			((ValueContainer)fieldInfo.GetValue(targetObject)).SetIndex((int)value);
 		}
 
 		public override StackValue Clone()
@@ -541,8 +540,7 @@ public partial class ExpressionWriter
 
 		public override object GetObject()
 		{
-			object value = fieldInfo.GetValue(targetObject);
-			return ((ValueContainer)value).GetIndex();
+			return ((ValueContainer)fieldInfo.GetValue(targetObject)).GetIndex();
 		}
 	}
 
@@ -784,7 +782,7 @@ public partial class ExpressionWriter
 
 		public override long AsInt64()
 		{
-			return (long)intValue;
+			return intValue;
 		}
 
 		public override ulong AsUInt64()
